@@ -94,7 +94,7 @@ namespace NativeUI
         public string Text;
         public string Description;
 
-        public UIMenuItem(string text, string description = "")
+        public UIMenuItem(string text, string description)
         {
             Text = text;
             Description = description;
@@ -108,7 +108,7 @@ namespace NativeUI
         public bool Checked;
         public event ItemCheckboxEvent CheckboxEvent;
 
-        public UIMenuCheckboxItem(string text, bool check, string description = "") : base(text, description)
+        public UIMenuCheckboxItem(string text, bool check, string description) : base(text, description)
         {
             Checked = check;
         }
@@ -123,7 +123,7 @@ namespace NativeUI
         public List<object> Items;
         public int Index;
 
-        public UIMenuListItem(string text, List<object> items, int index, string description = "") : base(text, description)
+        public UIMenuListItem(string text, List<object> items, int index) : base(text, "")
         {
             Items = items;
             Index = index;
