@@ -240,8 +240,8 @@ namespace GTA.UI
             Vector3 d = position - Game.CameraPosition;
             float depth = Dot(d, forward);
             if (depth <= 0f) return PointF.Empty;
-            float tanHalf = (float)System.Math.Tan(Game.Fov * System.Math.PI / 360.0) * depth;
-            float x = Dot(d, right) / (tanHalf * 1280f / 720f), y = Dot(d, up) / tanHalf;
+            float halfHeight = (float)System.Math.Tan(Game.Fov * System.Math.PI / 360.0) * depth;
+            float x = Dot(d, right) / (halfHeight * 1280f / 720f), y = Dot(d, up) / halfHeight;
             if (System.Math.Abs(x) > 1f || System.Math.Abs(y) > 1f) return PointF.Empty;
             return new PointF(640f * (1f + x), 360f * (1f - y));
         }
