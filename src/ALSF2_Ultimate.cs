@@ -256,18 +256,18 @@ namespace GTA.Aviation
                 new Vector3(312.813416f, -1451.306396f, 46.000099f),
                 new Vector3(312.813416f, -1451.306396f, 46.000099f),
                 null,
-                isHeli: true));
+                isHelipad: true));
         }
 
         /// <summary>
         /// Wraps a definition in runtime state and builds its light points at once; the system
         /// starts disabled and not running.
         /// </summary>
-        private ActiveSystem CreateSys(string name, Vector3 start, Vector3 end, List<Vector3> extras, bool isHeli = false)
+        private ActiveSystem CreateSys(string name, Vector3 start, Vector3 end, List<Vector3> extras, bool isHelipad = false)
         {
             var sys = new ActiveSystem
             {
-                Definition = new SystemDef(name, start, end, extras, isHeli),
+                Definition = new SystemDef(name, start, end, extras, isHelipad),
             };
             BuildLightPoints(sys);
             return sys;
