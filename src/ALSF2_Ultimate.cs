@@ -613,9 +613,8 @@ namespace GTA.Aviation
                 // Falls linearly from 1 to 0.6 over the 100 ms. Example: phase 50 gives 0.8, and
                 // after the 0.5 factor 0.4.
                 float env = 0.6f + 0.4f * (1f - phase / (float)HelipadFlashIntervalMs);
-                // Despite the name, groundOnlyScale still allows the glow; it only shrinks the
-                // sprite to 60 %.
-                DrawLight(sys.Rabbit[0], env * HelipadIntensityFactor, groundOnlyScale: true);
+                // The helipad glow is drawn at 60 % of the chain sprite size.
+                DrawLight(sys.Rabbit[0], env * HelipadIntensityFactor, shrinkGlow: true);
             }
         }
 
@@ -635,7 +634,7 @@ namespace GTA.Aviation
         /// Draws one light for this frame: a native ground light within 600 m, and a glow sprite if
         /// glow is active, in range, not occluded, on screen and bright enough.
         /// </summary>
-        private void DrawLight(LightPoint lp, float intensityFactor, bool groundOnlyScale = false)
+        private void DrawLight(LightPoint lp, float intensityFactor, bool shrinkGlow = false)
         {
             Vector3 pos = lp.Position;
             float distToCam = _camPos.DistanceTo(pos);
@@ -665,7 +664,7 @@ namespace GTA.Aviation
             float sizeFactor = Clamp((float)System.Math.Sqrt(120f / System.Math.Max(distToCam, 1f)), 0.28f, 1.6f);
             // Example with size 45, distance 120 m, FOV 50 and full intensity: 45 × 1 × 1 × 1 × 1
             // = 45 px; at intensity 0 it keeps 55 %.
-            float screenSize = _flareSize * sizeFactor * _fovScale * (groundOnlyScale ? 0.6f : 1f) * (0.55f + 0.45f * intensityFactor);
+            float screenSize = _flareSize * sizeFactor * _fovScale * (shrinkGlow ? 0.6f : 1f) * (0.55f + 0.45f * intensityFactor);
             float fade = Clamp((distToCam - 6f) / 25f, 0f, 1f); // kein „Klumpen" direkt am Licht
             // Glow fades in from 6 m to 31 m, then follows flash strength and daytime dimming.
             float alpha = intensityFactor * _dayFactor * fade;
