@@ -384,14 +384,12 @@ namespace GTA.Aviation
                 var cb = new UIMenuCheckboxItem(sys.Definition.Name, sys.Enabled,
                     "Schaltet das Lichtsystem AN/AUS. Das Rabbit schaltet erst nach Abschluss der Sequenz aus.");
                 _mainMenu.AddItem(cb);
-                // The handler works on this captured system.
-                var localSys = sys;
                 cb.CheckboxEvent += (sender, isChecked) =>
                 {
-                    localSys.Enabled = isChecked;
+                    sys.Enabled = isChecked;
                     // Switching off only requests a stop for chains; RunRabbitSequence ends them
                     // after the running cycle.
-                    if (isChecked) StartSystem(localSys); else StopSystem(localSys);
+                    if (isChecked) StartSystem(sys); else StopSystem(sys);
                     SaveConfig();
                 };
             }
@@ -428,12 +426,12 @@ namespace GTA.Aviation
             {
                 if (item == itemBright)
                 {
-                    _lightIntensity = (int)((List<object>)item.Items)[index];
+                    _lightIntensity = (int)item.Items[index];
                     _lightRange = _lightIntensity * 0.6f;
                 }
                 else if (item == itemSize)
                 {
-                    _flareSize = (int)((List<object>)item.Items)[index];
+                    _flareSize = (int)item.Items[index];
                 }
                 SaveConfig();
             };
@@ -709,8 +707,7 @@ namespace GTA.Aviation
             if (_spritesUsed >= MaxSpritesPerFrame) return null; // hartes Budget pro Frame
             if (_spritesUsed >= _spritePool.Count)
             {
-                var created = new CustomSprite(_flarePath, new SizeF(32f, 32f), PointF.Empty, Color.White, 0f, true);
-                _spritePool.Add(created);
+                _spritePool.Add(new CustomSprite(_flarePath, new SizeF(32f, 32f), PointF.Empty, Color.White, 0f, true));
             }
             return _spritePool[_spritesUsed++];
         }
