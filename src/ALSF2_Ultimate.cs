@@ -20,6 +20,9 @@ using NativeUI;
 
 namespace GTA.Aviation
 {
+    // Inside GTA, the name Math would find the namespace GTA.Math before System.Math.
+    using Math = System.Math;
+
     // =====================================================================
     //  DATENKLASSEN – beschreiben EIN Lichtsystem (hier: ein Rabbit)
     // =====================================================================
@@ -625,7 +628,7 @@ namespace GTA.Aviation
             // Values: age 0 gives 1, 28 ms gives 0.37, 110 ms about 0.02; older or negative ages
             // give 0, so callers draw nothing.
             if (ageMs < 0f || ageMs > FlashCutoffMs) return 0f;
-            return (float)System.Math.Exp(-ageMs / FlashDecayMs);
+            return (float)Math.Exp(-ageMs / FlashDecayMs);
         }
 
         /// <summary>
@@ -642,8 +645,8 @@ namespace GTA.Aviation
             {
                 // Floors keep a fading flash visible: with brightness 40 and factor 0.02 the
                 // intensity would be 0.8 but becomes 5.
-                float baseIntensity = System.Math.Max(_lightIntensity * intensityFactor, 5f);
-                float baseRange = System.Math.Max(_lightRange * intensityFactor, 8f);
+                float baseIntensity = Math.Max(_lightIntensity * intensityFactor, 5f);
+                float baseRange = Math.Max(_lightRange * intensityFactor, 8f);
                 Function.Call(Hash.DRAW_LIGHT_WITH_RANGE, pos.X, pos.Y, pos.Z,
                     _groundColor.R, _groundColor.G, _groundColor.B, baseRange, baseIntensity);
             }
@@ -659,7 +662,7 @@ namespace GTA.Aviation
 
             // Shrinks with the square root of distance: 120 m gives 1, 30 m gives 2 clamped to
             // 1.6, 1500 m about 0.28.
-            float sizeFactor = Clamp((float)System.Math.Sqrt(120f / System.Math.Max(distToCam, 1f)), 0.28f, 1.6f);
+            float sizeFactor = Clamp((float)Math.Sqrt(120f / Math.Max(distToCam, 1f)), 0.28f, 1.6f);
             // Example with size 45, distance 120 m, FOV 50 and full intensity: 45 × 1 × 1 × 1 × 1
             // = 45 px; at intensity 0 it keeps 55 %.
             float screenSize = _flareSize * sizeFactor * _fovScale * (shrinkGlow ? 0.6f : 1f) * (0.55f + 0.45f * intensityFactor);
